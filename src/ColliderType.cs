@@ -1,0 +1,12 @@
+using AnimalEditor.Common;
+using UnityEngine;
+
+namespace AnimalModule
+{
+    public enum ColliderType
+    {
+        None,
+        Box,
+        BoneBase
+    }
+}

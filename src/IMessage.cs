@@ -1,0 +1,7 @@
+namespace AnimalModule
+{
+    public interface IMessage
+    {
+        void HandleMessage();
+    }
+}

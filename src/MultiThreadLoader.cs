@@ -1,0 +1,121 @@
+using AnimalEditor.Common;
+using System;
+using System.Collections;
+using System.Text.RegularExpressions;
+using UnityEngine;
+
+namespace AnimalModule
+{
+    public class MultiThreadLoader : IAssetLoader
+    {
+        public MultiThreadLoader()
+        {
+            MessageManager.Init();
+        }
+
+        private bool CheckWWW(WWW www, out string error)
+        {
+            var strErr = www.error;
+            if (string.IsNullOrEmpty(strErr))
+            {
+                error = null;
+                return true;
+            }
+
+            else
+            {
+                error = $"BaseLoader.CheckWWW error:{strErr} url:{www.url}";
+                return false;
+            }
+        }
+
+        private IEnumerator LoadWWW(string url, Action<WWW> completeCb, Action<float> progressCb = null)
+        {
+            WWW www = new WWW(url);
+            CoroutineHelper.Instance.Repeate(() =>
+           {
+               progressCb.SafeInvoke(www.progress);
+               return www.isDone;
+           }, 0);
+
+            yield return www;
+            completeCb.SafeInvoke(www);
+        }
+
+        public void LoadAssetBundle<T>(string url, Action<T> completeCb, Action<float> progressCb = null) where T : class
+        {
+            ThreadHelper.Instance.AddAction(() =>
+            {
+                url = Regex.Replace(url, @"^(file:///)|^(file://)", "");
+                var bytes = System.IO.File.ReadAllBytes(url);
+                MessageManager.Instance.AddMessage(new AssetbundleLoadMessage<T>(bytes, completeCb));
+            });
+        }
+
+        public void LoadBytes(string url, Action<byte[]> completeCb, Action<float> progressCb = null)
+        {
+            ThreadHelper.Instance.AddAction(() =>
+            {
+                url = Regex.Replace(url, @"^(file:///)|^(file://)", "");
+                var bytes = System.IO.File.ReadAllBytes(url);
+                completeCb.SafeInvoke(bytes);
+            });
+        }
+
+        public void LoadText(string url, Action<string> completeCb, Action<float> progressCb = null)
+        {
+            ThreadHelper.Instance.AddAction(() =>
+            {
+                url = Regex.Replace(url, @"^(file:///)|^(file://)", "");
+                var text = System.IO.File.ReadAllText(url);
+                MessageManager.Instance.AddMessage(new TextLoadMessage(text, completeCb));
+            });
+        }
+
+        public void LoadTexture(string url, Action<Texture2D> completeCb, Action<float> progressCb = null)
+        {
+            ThreadHelper.Instance.AddAction(() =>
+            {
+                url = Regex.Replace(url, @"^(file:///)|^(file://)", "");
+                var bytes = System.IO.File.ReadAllBytes(url);
+                MessageManager.Instance.AddMessage(new TextureLoadMessage(bytes, completeCb));
+            });
+        }
+
+        public void LoadShader(string url, Action<Shader> completeCb, Action<float> progressCb = null)
+        {
+            LoadAssetBundle<Shader>(url, (sdr) =>
+            {
+                if (sdr != null)
+                {
+                    completeCb.SafeInvoke(sdr);
+                }
+                else
+                {
+                    completeCb.SafeInvoke(null);
+                }
+            }, progressCb);
+        }
+
+        public void LoadAudioClip(string url, Action<AudioClip> completeCb, Action<float> progressCb = null)
+        {
+            CoroutineHelper.Start(LoadWWW(url,
+                (www) =>
+                {
+                    if (CheckWWW(www, out string strError))
+                    {
+                        completeCb.SafeInvoke(www.GetAudioClip());
+                    }
+                    else
+                    {
+                        completeCb.SafeInvoke(null);
+                    }
+                }, progressCb));
+        }
+
+        public void ClearLoadCache(string resId, AnimalAssetType type)
+        {
+
+        }
+    }
+}

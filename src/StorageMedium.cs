@@ -1,0 +1,11 @@
+namespace AnimalModule
+{
+    public enum StorageMedium
+    {
+        None,
+        Local,
+        Cloud,
+        Mixed
+    }
+
+}

@@ -1,0 +1,32 @@
+using AnimalEditor.Common;
+using System;
+using System.Collections;
+using UnityEngine;
+
+namespace AnimalModule
+{
+    public class TextureLoadMessage : IMessage
+    {
+        private byte[] _loadData;
+        private Action<Texture2D> _completeCb;
+
+        public TextureLoadMessage(byte[] loadData, Action<Texture2D> completeCb)
+        {
+            _loadData = loadData;
+            _completeCb = completeCb;
+        }
+
+        public void HandleMessage()
+        {
+            CoroutineHelper.Start(LoadTexture());
+        }
+
+        private IEnumerator LoadTexture()
+        {
+            var texture = new Texture2D(1, 1);
+            texture.LoadImage(_loadData);
+            yield return null;
+            _completeCb.SafeInvoke(texture);
+        }
+    }
+}
