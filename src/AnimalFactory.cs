@@ -14,7 +14,6 @@ using AnimalEditor.Common;
 using AnimalEditor.Unity;
 using AnimalEditor.Avatar;
 using AnimalEditor.IK;
-using ResFactory;
 using Tomato.MAsset.MultiLoader;
 using Tomato.Modularity;
 

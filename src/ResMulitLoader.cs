@@ -370,7 +370,7 @@ namespace AnimalModule
 
         #region private
         private int _maxLoadTaskCount = 20;
-        BaseLoader loader = new BaseLoader();
+        MultiThreadLoader loader = new MultiThreadLoader();
 
         #endregion
     }
