@@ -217,7 +217,6 @@ namespace UnityEngine
         public static bool RunUntil(Func<bool> condition, double timeoutSeconds = 10)
         {
             var end = DateTime.UtcNow.AddSeconds(timeoutSeconds);
-            _mainThread = Environment.CurrentManagedThreadId;
             while (!condition())
             {
                 if (DateTime.UtcNow > end)
