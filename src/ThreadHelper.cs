@@ -43,10 +43,26 @@ namespace AnimalModule
                             break;
                         }
 
+                        Action action;
                         lock (_locker)
                         {
-                            _loadAction?.Invoke();
+                            action = _loadAction;
                             _loadAction = null;
+                        }
+
+                        if (action != null)
+                        {
+                            foreach (Action item in action.GetInvocationList())
+                            {
+                                try
+                                {
+                                    item();
+                                }
+                                catch (Exception ex)
+                                {
+                                    Debug.LogError(ex.Message);
+                                }
+                            }
                         }
                     }
                     catch (Exception ex)

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using AnimalEditor.Common;
 using MultiLoader.Data;
 using UnityEngine;
@@ -111,6 +113,29 @@ namespace AnimalModule.Tests
             Assert.Equal("Fur", Host.Answer<Shader>(done => loader.LoadShader(Url(Host.FurId + ".bundle"), done)).name);
             Assert.NotNull(Host.Answer<AudioClip>(done => loader.LoadAudioClip(Url(Host.AudioId + ".wav"), done)));
             Assert.Null(Host.Answer<AudioClip>(done => loader.LoadAudioClip(Url("nosuch.wav"), done)));
+        }
+
+        [Fact]
+        public void ALongOrFailingActionNeitherBlocksAddActionNorStopsTheLoaderThread()
+        {
+            var started = new ManualResetEventSlim();
+            var release = new ManualResetEventSlim();
+            ThreadHelper.Instance.AddAction(() =>
+            {
+                started.Set();
+                release.Wait(5000);
+            });
+            started.Wait();
+            var watch = Stopwatch.StartNew();
+            ThreadHelper.Instance.AddAction(() => throw new InvalidOperationException("failed action"));
+            watch.Stop();
+            Assert.True(watch.ElapsedMilliseconds < 1000, "AddAction waited for the running action");
+            var loader = new MultiThreadLoader();
+            Assert.NotNull(Host.Answer<string>(done =>
+            {
+                loader.LoadText(Url(Host.SkeletonId + ".xml"), done);
+                release.Set();
+            }));
         }
 
         [Fact]
