@@ -46,7 +46,7 @@ namespace AnimalModule
         {
             ThreadHelper.Instance.AddAction(() =>
             {
-                url = Regex.Replace(url, @"^(file:///)|^(file://)", "");
+                url = Regex.Replace(url, @"^(file:///)(?=[A-Za-z]:|/)|^(file://)", "");
                 var bytes = System.IO.File.ReadAllBytes(url);
                 MessageManager.Instance.AddMessage(new AssetbundleLoadMessage<T>(bytes, completeCb));
             });
@@ -56,7 +56,7 @@ namespace AnimalModule
         {
             ThreadHelper.Instance.AddAction(() =>
             {
-                url = Regex.Replace(url, @"^(file:///)|^(file://)", "");
+                url = Regex.Replace(url, @"^(file:///)(?=[A-Za-z]:|/)|^(file://)", "");
                 var bytes = System.IO.File.ReadAllBytes(url);
                 completeCb.SafeInvoke(bytes);
             });
@@ -66,7 +66,7 @@ namespace AnimalModule
         {
             ThreadHelper.Instance.AddAction(() =>
             {
-                url = Regex.Replace(url, @"^(file:///)|^(file://)", "");
+                url = Regex.Replace(url, @"^(file:///)(?=[A-Za-z]:|/)|^(file://)", "");
                 var text = System.IO.File.ReadAllText(url);
                 MessageManager.Instance.AddMessage(new TextLoadMessage(text, completeCb));
             });
@@ -76,7 +76,7 @@ namespace AnimalModule
         {
             ThreadHelper.Instance.AddAction(() =>
             {
-                url = Regex.Replace(url, @"^(file:///)|^(file://)", "");
+                url = Regex.Replace(url, @"^(file:///)(?=[A-Za-z]:|/)|^(file://)", "");
                 var bytes = System.IO.File.ReadAllBytes(url);
                 MessageManager.Instance.AddMessage(new TextureLoadMessage(bytes, completeCb));
             });

@@ -352,7 +352,7 @@ namespace UnityEngine
             this.url = url;
             try
             {
-                bytes = File.ReadAllBytes(Regex.Replace(url, "^file:///?", ""));
+                bytes = File.ReadAllBytes(Regex.Replace(url, "^file://(/(?=[A-Za-z]:|/))?", ""));
             }
             catch (Exception e)
             {

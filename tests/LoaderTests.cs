@@ -101,6 +101,7 @@ namespace AnimalModule.Tests
             }));
             Assert.StartsWith("<SlotCategoryConfig>", text);
             Assert.Equal(main, textThread);
+            Assert.Equal(text, Host.Answer<string>(done => loader.LoadText("file://" + Path.Combine(Host.Res, Host.SlotConfigId + ".xml"), done)));
             var bytes = Host.Answer<byte[]>(done => loader.LoadBytes(Url(Host.PngId + ".png"), answer =>
             {
                 bytesThread = Environment.CurrentManagedThreadId;
