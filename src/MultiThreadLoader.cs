@@ -58,7 +58,7 @@ namespace AnimalModule
             {
                 url = Regex.Replace(url, @"^(file:///)(?=[A-Za-z]:|/)|^(file://)", "");
                 var bytes = System.IO.File.ReadAllBytes(url);
-                completeCb.SafeInvoke(bytes);
+                MessageManager.Instance.AddMessage(new BytesLoadMessage(bytes, completeCb));
             });
         }
 

@@ -108,7 +108,7 @@ namespace AnimalModule.Tests
                 done(answer);
             }));
             Assert.Equal(File.ReadAllBytes(Path.Combine(Host.Res, Host.PngId + ".png")), bytes);
-            Assert.NotEqual(main, bytesThread);
+            Assert.Equal(main, bytesThread);
             Assert.Equal(2, Host.Answer<Texture2D>(done => loader.LoadTexture(Url(Host.PngId + ".png"), done)).width);
             Assert.Equal("hat", Host.Answer<GameObject>(done => loader.LoadAssetBundle<GameObject>(Url(Host.HatId + ".bundle"), done)).name);
             Assert.Equal("Fur", Host.Answer<Shader>(done => loader.LoadShader(Url(Host.FurId + ".bundle"), done)).name);
