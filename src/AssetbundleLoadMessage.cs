@@ -28,6 +28,12 @@ namespace AnimalModule
 
         private IEnumerator LoadAssetBundle()
         {
+            if (_loadData == null)
+            {
+                _completeCb.SafeInvoke(null);
+                yield break;
+            }
+
             var cbk = (Action<object>)((obj) => { _completeCb.SafeInvoke(obj as T); });
             string md5Code = BitConverter.ToString(_md5.ComputeHash(_loadData));
             if (_assetbundleLoadDict.ContainsKey(md5Code))
@@ -49,7 +55,7 @@ namespace AnimalModule
                         ab.Unload(false);
                         Action<object> complete = _assetbundleLoadDict[md5Code];
                         _assetbundleLoadDict.Remove(md5Code);
-                        var info = new LodAssetInfo { Object = loadReq.allAssets[0] as Texture2D, Lod = 0 };
+                        var info = loadReq.allAssets.Length > 0 ? new LodAssetInfo { Object = loadReq.allAssets[0] as Texture2D, Lod = 0 } : null;
                         CoroutineHelper.Start(InvokeCallback(complete, info));
                     }
                     else
@@ -59,7 +65,7 @@ namespace AnimalModule
                         ab.Unload(false);
                         Action<object> complete = _assetbundleLoadDict[md5Code];
                         _assetbundleLoadDict.Remove(md5Code);
-                        CoroutineHelper.Start(InvokeCallback(complete, loadReq.allAssets[0]));
+                        CoroutineHelper.Start(InvokeCallback(complete, loadReq.allAssets.Length > 0 ? loadReq.allAssets[0] : null));
                     }
                 }
                 else

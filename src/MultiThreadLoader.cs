@@ -47,7 +47,15 @@ namespace AnimalModule
             ThreadHelper.Instance.AddAction(() =>
             {
                 url = Regex.Replace(url, @"^(file:///)(?=[A-Za-z]:|/)|^(file://)", "");
-                var bytes = System.IO.File.ReadAllBytes(url);
+                byte[] bytes = null;
+                try
+                {
+                    bytes = System.IO.File.ReadAllBytes(url);
+                }
+                catch (Exception ex)
+                {
+                    Debug.LogError(ex.Message);
+                }
                 MessageManager.Instance.AddMessage(new AssetbundleLoadMessage<T>(bytes, completeCb));
             });
         }
@@ -57,7 +65,15 @@ namespace AnimalModule
             ThreadHelper.Instance.AddAction(() =>
             {
                 url = Regex.Replace(url, @"^(file:///)(?=[A-Za-z]:|/)|^(file://)", "");
-                var bytes = System.IO.File.ReadAllBytes(url);
+                byte[] bytes = null;
+                try
+                {
+                    bytes = System.IO.File.ReadAllBytes(url);
+                }
+                catch (Exception ex)
+                {
+                    Debug.LogError(ex.Message);
+                }
                 MessageManager.Instance.AddMessage(new BytesLoadMessage(bytes, completeCb));
             });
         }
@@ -67,7 +83,15 @@ namespace AnimalModule
             ThreadHelper.Instance.AddAction(() =>
             {
                 url = Regex.Replace(url, @"^(file:///)(?=[A-Za-z]:|/)|^(file://)", "");
-                var text = System.IO.File.ReadAllText(url);
+                string text = null;
+                try
+                {
+                    text = System.IO.File.ReadAllText(url);
+                }
+                catch (Exception ex)
+                {
+                    Debug.LogError(ex.Message);
+                }
                 MessageManager.Instance.AddMessage(new TextLoadMessage(text, completeCb));
             });
         }
@@ -77,7 +101,15 @@ namespace AnimalModule
             ThreadHelper.Instance.AddAction(() =>
             {
                 url = Regex.Replace(url, @"^(file:///)(?=[A-Za-z]:|/)|^(file://)", "");
-                var bytes = System.IO.File.ReadAllBytes(url);
+                byte[] bytes = null;
+                try
+                {
+                    bytes = System.IO.File.ReadAllBytes(url);
+                }
+                catch (Exception ex)
+                {
+                    Debug.LogError(ex.Message);
+                }
                 MessageManager.Instance.AddMessage(new TextureLoadMessage(bytes, completeCb));
             });
         }

@@ -24,7 +24,11 @@ namespace AnimalModule
         private IEnumerator LoadTexture()
         {
             var texture = new Texture2D(1, 1);
-            texture.LoadImage(_loadData);
+            if (_loadData == null || !texture.LoadImage(_loadData))
+            {
+                UnityEngine.Object.Destroy(texture);
+                texture = null;
+            }
             yield return null;
             _completeCb.SafeInvoke(texture);
         }
