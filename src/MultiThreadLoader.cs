@@ -29,6 +29,19 @@ namespace AnimalModule
             }
         }
 
+        private static T ReadFile<T>(Func<string, T> read, string path) where T : class
+        {
+            try
+            {
+                return read(path);
+            }
+            catch (Exception ex)
+            {
+                Debug.LogError(ex.Message);
+                return null;
+            }
+        }
+
         private IEnumerator LoadWWW(string url, Action<WWW> completeCb, Action<float> progressCb = null)
         {
             WWW www = new WWW(url);
@@ -47,15 +60,7 @@ namespace AnimalModule
             ThreadHelper.Instance.AddAction(() =>
             {
                 url = Regex.Replace(url, @"^(file:///)(?=[A-Za-z]:|/)|^(file://)", "");
-                byte[] bytes = null;
-                try
-                {
-                    bytes = System.IO.File.ReadAllBytes(url);
-                }
-                catch (Exception ex)
-                {
-                    Debug.LogError(ex.Message);
-                }
+                var bytes = ReadFile(System.IO.File.ReadAllBytes, url);
                 MessageManager.Instance.AddMessage(new AssetbundleLoadMessage<T>(bytes, completeCb));
             });
         }
@@ -65,15 +70,7 @@ namespace AnimalModule
             ThreadHelper.Instance.AddAction(() =>
             {
                 url = Regex.Replace(url, @"^(file:///)(?=[A-Za-z]:|/)|^(file://)", "");
-                byte[] bytes = null;
-                try
-                {
-                    bytes = System.IO.File.ReadAllBytes(url);
-                }
-                catch (Exception ex)
-                {
-                    Debug.LogError(ex.Message);
-                }
+                var bytes = ReadFile(System.IO.File.ReadAllBytes, url);
                 MessageManager.Instance.AddMessage(new BytesLoadMessage(bytes, completeCb));
             });
         }
@@ -83,15 +80,7 @@ namespace AnimalModule
             ThreadHelper.Instance.AddAction(() =>
             {
                 url = Regex.Replace(url, @"^(file:///)(?=[A-Za-z]:|/)|^(file://)", "");
-                string text = null;
-                try
-                {
-                    text = System.IO.File.ReadAllText(url);
-                }
-                catch (Exception ex)
-                {
-                    Debug.LogError(ex.Message);
-                }
+                var text = ReadFile(System.IO.File.ReadAllText, url);
                 MessageManager.Instance.AddMessage(new TextLoadMessage(text, completeCb));
             });
         }
@@ -101,15 +90,7 @@ namespace AnimalModule
             ThreadHelper.Instance.AddAction(() =>
             {
                 url = Regex.Replace(url, @"^(file:///)(?=[A-Za-z]:|/)|^(file://)", "");
-                byte[] bytes = null;
-                try
-                {
-                    bytes = System.IO.File.ReadAllBytes(url);
-                }
-                catch (Exception ex)
-                {
-                    Debug.LogError(ex.Message);
-                }
+                var bytes = ReadFile(System.IO.File.ReadAllBytes, url);
                 MessageManager.Instance.AddMessage(new TextureLoadMessage(bytes, completeCb));
             });
         }
