@@ -86,7 +86,7 @@ namespace AnimalModule
             {
                 throw new ArgumentNullException("resId is null!");
             }
-            ((AssetManager)_assetManager).Load(AnimalAssetType.AnimalConfig, resID, (obj) =>
+            _assetManager.Load(AnimalAssetType.AnimalConfig, resID, (obj) =>
             {
                 // An asset that is missing, empty or not a string ends up null or empty here and
                 // is reported as a download failure.
@@ -131,15 +131,13 @@ namespace AnimalModule
                             for (int i = 0; i < quarGrounderControllers.Count; i++)
                             {
                                 var controller = quarGrounderControllers[i] as IKQuarGrounderController;
-                                var grounder = controller.animalGrounderIk;
-                                grounder.enabled = true;
+                                controller.animalGrounderIk.enabled = true;
                             }
-                            var flimGrounderControllers = animal.IKManager.GetIKControllersByType(IKControllerType.Limb);
-                            for (int i = 0; i < flimGrounderControllers.Count; i++)
+                            var limbControllers = animal.IKManager.GetIKControllersByType(IKControllerType.Limb);
+                            for (int i = 0; i < limbControllers.Count; i++)
                             {
-                                var controller = flimGrounderControllers[i] as IKLimbController;
-                                var grounder = controller.limbIk;
-                                grounder.enabled = true;
+                                var controller = limbControllers[i] as IKLimbController;
+                                controller.limbIk.enabled = true;
                             }
                         }
                         // The guard keeps a second success for the same object from throwing a
