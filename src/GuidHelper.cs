@@ -56,15 +56,15 @@ namespace AnimalModule
 
         public static AnimalConfig GetAnimalConfigToUpload(this AnimalConfig animalCfg)
         {
-            AnimalConfig ueAnimalCfg = animalCfg.Copy();
-            ueAnimalCfg.SkeletonGuid = GetCloudFromMixId(ueAnimalCfg.SkeletonGuid);
-            ueAnimalCfg.AnimationConfig.AmtStates = ueAnimalCfg.AnimationConfig.AmtStates.Where(amt =>
+            AnimalConfig uploadAnimalCfg = animalCfg.Copy();
+            uploadAnimalCfg.SkeletonGuid = GetCloudFromMixId(uploadAnimalCfg.SkeletonGuid);
+            uploadAnimalCfg.AnimationConfig.AmtStates = uploadAnimalCfg.AnimationConfig.AmtStates.Where(amt =>
             {
                 amt.Guid = GetCloudFromMixId(amt.Guid);
                 return !string.IsNullOrEmpty(amt.Guid);
             }).ToArray();
             //modify body skin
-            foreach (var skinPart in ueAnimalCfg.SkinPartList)
+            foreach (var skinPart in uploadAnimalCfg.SkinPartList)
             {
                 //过滤掉本地的skin
                 skinPart.Options = skinPart.Options.Where(skin =>
@@ -82,9 +82,9 @@ namespace AnimalModule
             }
 
             //modify slotPart
-            if (ueAnimalCfg.SlotParts != null)
+            if (uploadAnimalCfg.SlotParts != null)
             {
-                foreach (var slotPart in ueAnimalCfg.SlotParts)
+                foreach (var slotPart in uploadAnimalCfg.SlotParts)
                 {
                     foreach (var adjust in slotPart.Adjusts)
                     {
@@ -102,13 +102,13 @@ namespace AnimalModule
                 }
             }
             //modify decal
-            if (ueAnimalCfg.DecalLayers != null)
+            if (uploadAnimalCfg.DecalLayers != null)
             {
-                if (ueAnimalCfg.DecalLayers.Any(di => { return !string.IsNullOrEmpty(GetLocalFromMixId(di.Guid)); }))
+                if (uploadAnimalCfg.DecalLayers.Any(di => { return !string.IsNullOrEmpty(GetLocalFromMixId(di.Guid)); }))
                     return null;
             }
 
-            return ueAnimalCfg;
+            return uploadAnimalCfg;
 
         }
 
