@@ -34,7 +34,7 @@ namespace AnimalModule
                 yield break;
             }
 
-            var cbk = (Action<object>)((obj) => { _completeCb.SafeInvoke(obj as T); });
+            Action<object> cbk = (obj) => { _completeCb.SafeInvoke(obj as T); };
             string md5Code = BitConverter.ToString(_md5.ComputeHash(_loadData));
             if (_assetbundleLoadDict.ContainsKey(md5Code))
             {
