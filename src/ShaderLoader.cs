@@ -58,7 +58,7 @@ namespace AnimalModule
         {
             // Matching is exact and case-sensitive, and Find returns only the first entry whose
             // Name matches.
-            return ShaderLoader.shaderResConfig?.ShaderList.Find(temp => temp.Name == name)?.Guid;
+            return ShaderLoader.shaderResConfig?.ShaderList.Find(shader => shader.Name == name)?.Guid;
         }
     }
 }
