@@ -8,6 +8,9 @@ namespace AnimalModule
 {
     public class MultiThreadLoader : IAssetLoader
     {
+        // Strips "file://", or "file:///" where a drive letter or another slash follows.
+        private const string FileProtocolPattern = @"^(file:///)(?=[A-Za-z]:|/)|^(file://)";
+
         public MultiThreadLoader()
         {
             MessageManager.Init();
@@ -59,7 +62,7 @@ namespace AnimalModule
         {
             ThreadHelper.Instance.AddAction(() =>
             {
-                url = Regex.Replace(url, @"^(file:///)(?=[A-Za-z]:|/)|^(file://)", "");
+                url = Regex.Replace(url, FileProtocolPattern, "");
                 var bytes = ReadFile(System.IO.File.ReadAllBytes, url);
                 MessageManager.Instance.AddMessage(new AssetbundleLoadMessage<T>(bytes, completeCb));
             });
@@ -69,7 +72,7 @@ namespace AnimalModule
         {
             ThreadHelper.Instance.AddAction(() =>
             {
-                url = Regex.Replace(url, @"^(file:///)(?=[A-Za-z]:|/)|^(file://)", "");
+                url = Regex.Replace(url, FileProtocolPattern, "");
                 var bytes = ReadFile(System.IO.File.ReadAllBytes, url);
                 MessageManager.Instance.AddMessage(new BytesLoadMessage(bytes, completeCb));
             });
@@ -79,7 +82,7 @@ namespace AnimalModule
         {
             ThreadHelper.Instance.AddAction(() =>
             {
-                url = Regex.Replace(url, @"^(file:///)(?=[A-Za-z]:|/)|^(file://)", "");
+                url = Regex.Replace(url, FileProtocolPattern, "");
                 var text = ReadFile(System.IO.File.ReadAllText, url);
                 MessageManager.Instance.AddMessage(new TextLoadMessage(text, completeCb));
             });
@@ -89,7 +92,7 @@ namespace AnimalModule
         {
             ThreadHelper.Instance.AddAction(() =>
             {
-                url = Regex.Replace(url, @"^(file:///)(?=[A-Za-z]:|/)|^(file://)", "");
+                url = Regex.Replace(url, FileProtocolPattern, "");
                 var bytes = ReadFile(System.IO.File.ReadAllBytes, url);
                 MessageManager.Instance.AddMessage(new TextureLoadMessage(bytes, completeCb));
             });
